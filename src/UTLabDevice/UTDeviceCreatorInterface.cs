@@ -1,0 +1,12 @@
+namespace UT.Device
+{
+    /// <summary>
+    /// What the host calls on a device's creator
+    /// </summary>
+    public interface UTDeviceCreatorInterface
+    {
+        UTBaseDevice CreateInstance();
+
+        void Dispose();
+    }
+}
