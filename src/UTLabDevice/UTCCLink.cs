@@ -185,14 +185,14 @@ namespace UT.Device
                 XmlElement pXmlElement = m_Element as XmlElement;
                 if (null != pXmlElement)
                 {
-                    LoadSpecificAttribute(pXmlElement);
+                    LoadSpecificAttribute(pXmlElement.SelectSingleNode("SpecificAtt") as XmlElement);
                 }
                 else
                 {
                     XElement pXElement = m_Element as XElement;
                     if (null != pXElement)
                     {
-                        LoadSpecificAttribute(pXElement);
+                        LoadSpecificAttribute(pXElement.Element("SpecificAtt"));
                     }
                 }
             }
@@ -213,6 +213,14 @@ namespace UT.Device
                 {
                     pXmlElement = pXmlElement.SelectSingleNode("SpecificAtt") as XmlElement;
                     UpdateSpecificAttribute(pXmlElement);
+                }
+                else
+                {
+                    XElement pXElement = m_Element as XElement;
+                    if (null != pXElement)
+                    {
+                        UpdateSpecificAttribute(pXElement.Element("SpecificAtt"));
+                    }
                 }
             }
             return;
@@ -431,7 +439,7 @@ namespace UT.Device
                     }
                 case LY:
                     {
-                        Ret = mXStatus[iArrIndex] & iMask;
+                        Ret = mYStatus[iArrIndex] & iMask;
                         break;
                     }
                 default:

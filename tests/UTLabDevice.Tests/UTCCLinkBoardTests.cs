@@ -89,6 +89,16 @@ namespace UTLabDevice.Tests
         }
 
         [Fact]
+        public void ReadBitOnOffOfLYFollowsTheYBit()
+        {
+            Assert.True(Open(81).Initiate());
+            mDevice.SetBitOn(UTCCLink.Y, 0xA21);
+            Assert.True(Polled(() => mDevice.ReadBitOnOff(UTCCLink.LY, 0xA21)));
+            mDevice.SetBitOff(UTCCLink.Y, 0xA21);
+            Assert.True(Polled(() => !mDevice.ReadBitOnOff(UTCCLink.LY, 0xA21)));
+        }
+
+        [Fact]
         public void PollingStopsAfterDispose()
         {
             Assert.True(Open(84).Initiate());
