@@ -94,28 +94,28 @@ int16_t CloseCClink(int32_t path)
     return 0;
 }
 
-int64_t SendData(int32_t path, int32_t netNo, int32_t stNo, int32_t devType, int32_t devNo,
-                 int64_t *sizeInBytes, int16_t *data)
+static int64_t Transfer(int32_t path, int32_t stNo, int32_t devType, int32_t devNo,
+                       int64_t *sizeInBytes, int16_t *data, int toBoard)
 {
     int16_t *at;
     int isBit;
     int64_t rc = Locate(path, stNo, devType, devNo, *sizeInBytes / 2, &at, &isBit);
 
     if (rc == 0)
-        memcpy(at, data, *sizeInBytes / 2 * 2);
+        memcpy(toBoard ? at : data, toBoard ? data : at, *sizeInBytes / 2 * 2);
     return rc;
+}
+
+int64_t SendData(int32_t path, int32_t netNo, int32_t stNo, int32_t devType, int32_t devNo,
+                 int64_t *sizeInBytes, int16_t *data)
+{
+    return Transfer(path, stNo, devType, devNo, sizeInBytes, data, 1);
 }
 
 int64_t ReceiveData(int32_t path, int32_t netNo, int32_t stNo, int32_t devType, int32_t devNo,
                     int64_t *sizeInBytes, int16_t *data)
 {
-    int16_t *at;
-    int isBit;
-    int64_t rc = Locate(path, stNo, devType, devNo, *sizeInBytes / 2, &at, &isBit);
-
-    if (rc == 0)
-        memcpy(data, at, *sizeInBytes / 2 * 2);
-    return rc;
+    return Transfer(path, stNo, devType, devNo, sizeInBytes, data, 0);
 }
 
 static int64_t SetBit(int32_t path, int32_t stNo, int32_t devType, int32_t devNo, int on)
