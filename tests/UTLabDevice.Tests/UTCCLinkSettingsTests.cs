@@ -16,9 +16,10 @@ namespace UTLabDevice.Tests
         /// </summary>
         private static object[] DeviceElements(string aChannel)
         {
+            string pXml = string.Format(DEVICE_XML, aChannel);
             XmlDocument pDocument = new XmlDocument();
-            pDocument.LoadXml(string.Format(DEVICE_XML, aChannel));
-            return new object[] { pDocument.DocumentElement, XElement.Parse(string.Format(DEVICE_XML, aChannel)) };
+            pDocument.LoadXml(pXml);
+            return new object[] { pDocument.DocumentElement, XElement.Parse(pXml) };
         }
 
         private static UTCCLink Load(object aElement)
