@@ -91,12 +91,11 @@ namespace UT.Device
         ~UTCCLink()
         {
             Thread.Sleep(100);             // Waiting for Thread Update I/O Buffer
-            Int16 iResult = 0;
 
             if (mCCLinkPath == -1)
                 return;                             //do nothing, driver of PLC has disconnected
 
-            iResult = CloseCClink(mCCLinkPath);
+            CloseCClink(mCCLinkPath);
         }
 
         public override void Dispose()
