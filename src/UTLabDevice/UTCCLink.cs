@@ -110,14 +110,14 @@ namespace UT.Device
         public override bool Initiate()
         {
             Boolean bResult = false;
-            Int16 rc = Convert.ToInt16(mChannel);
+            Int16 iChannel = Convert.ToInt16(mChannel);
             Int16 iResult = 0;
 
             mCCLinkPath = 0;
 
             /* Open the specified channel; the path number is returned in mCCLinkPath. */
 
-            iResult = OpenCClink(rc, ref mCCLinkPath);
+            iResult = OpenCClink(iChannel, ref mCCLinkPath);
             switch (iResult)
             {
                 /* Open completed */
