@@ -242,7 +242,7 @@ namespace UT.Device
             for (int i = 0; i < iCount; i++)
                 pData[i] = _Data[i];
 
-            IntPtr Point_Temp = (IntPtr)pData;         //Transfer data to Pointer
+            IntPtr Point_Data = (IntPtr)pData;         //Transfer data to Pointer
             Int64 CountByte = (2 * iCount);             //The count of Byte of data
             Int64* pCountByte = &CountByte;
             IntPtr Point_CountByte = (IntPtr)pCountByte;    //The count of Byte of data to pointer
@@ -251,13 +251,13 @@ namespace UT.Device
                 switch (_Type)
                 {
                     case D:
-                        SendPLCData(mCCLinkPath, NETWORKNUMBER, PLCSTATION, DevD, _Address, Point_CountByte, Point_Temp);
+                        SendPLCData(mCCLinkPath, NETWORKNUMBER, PLCSTATION, DevD, _Address, Point_CountByte, Point_Data);
                         break;
                     case R:
-                        SendPLCData(mCCLinkPath, NETWORKNUMBER, PLCSTATION, DevR, _Address, Point_CountByte, Point_Temp);
+                        SendPLCData(mCCLinkPath, NETWORKNUMBER, PLCSTATION, DevR, _Address, Point_CountByte, Point_Data);
                         break;
                     case Ww:
-                        SendPLCData(mCCLinkPath, NETWORKNUMBER, OWNSTATION, DevWw, _Address, Point_CountByte, Point_Temp);
+                        SendPLCData(mCCLinkPath, NETWORKNUMBER, OWNSTATION, DevWw, _Address, Point_CountByte, Point_Data);
                         break;
                     default:
                         break;
