@@ -131,7 +131,7 @@ namespace UT.Device
             CClinkLock = new Object();      //Thread Lock Object
             mXStatus = new Int16[C_CCLINK_IO_BUFFER_SIZE];
             mYStatus = new Int16[C_CCLINK_IO_BUFFER_SIZE];
-            UpdateBitStatus = new System.Threading.Thread(ReadBitStatus);
+            UpdateBitStatus = new Thread(ReadBitStatus);
             UpdateBitStatus.Start();
             return bResult;
         }
