@@ -552,7 +552,7 @@ namespace UT.Device
             {
                 reader = pXElement.CreateReader();
                 XmlDocument doc = new XmlDocument();
-                root = doc.ReadNode(pXElement.CreateReader()) as XmlElement;
+                root = doc.ReadNode(reader) as XmlElement;
             }
             catch { }
             finally
