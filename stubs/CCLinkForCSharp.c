@@ -13,6 +13,13 @@
 #define NO_DEVICE 3         /* unknown station or device code */
 #define NO_ADDRESS 4        /* past the device's memory, or a bit device's words not from a word's first bit */
 
+/* device codes, as UTCCLink names them */
+#define DevX 1
+#define DevY 2
+#define DevD 13
+#define DevR 22
+#define DevWw 36
+
 #define PATHS 64
 #define WORDS(a) ((int64_t)(sizeof(a) / sizeof((a)[0])))
 
@@ -49,14 +56,14 @@ static int64_t Locate(int32_t path, int32_t stNo, int32_t devType, int32_t devNo
         return NO_PATH;
     if (st == NULL)
         return NO_DEVICE;
-    *isBit = devType == 1 || devType == 2;
+    *isBit = devType == DevX || devType == DevY;
     switch (devType)
     {
-    case 13: words = st->d; size = WORDS(st->d); break;
-    case 22: words = st->r; size = WORDS(st->r); break;
-    case 36: words = st->ww; size = WORDS(st->ww); break;
-    case 1: words = st->x; size = WORDS(st->x); break;
-    case 2: words = st->y; size = WORDS(st->y); break;
+    case DevD: words = st->d; size = WORDS(st->d); break;
+    case DevR: words = st->r; size = WORDS(st->r); break;
+    case DevWw: words = st->ww; size = WORDS(st->ww); break;
+    case DevX: words = st->x; size = WORDS(st->x); break;
+    case DevY: words = st->y; size = WORDS(st->y); break;
     default: return NO_DEVICE;
     }
     if (*isBit)
